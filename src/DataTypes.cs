@@ -8,8 +8,8 @@ namespace UnityEditor.OSXStandalone.CodeSigning
     internal abstract class SignTarget
     {
         // For 'File' and 'Bundle' sign targets this is the full path of where the 'file' or 'folder' is located,
-        public readonly string Path;
         //    /Applications/Foo.app/Contents/Frameworks/Bar.framework/Versions/2/Bar
+        public readonly string Path;
         protected SignTarget(string path)
         {
             if (!System.IO.Path.IsPathRooted(path))
