@@ -64,8 +64,8 @@ namespace UnityEditor.OSXStandalone.CodeSigning.Tests
                 0x01000007, 3, 0x8000, 0x2000, 14);
 
             var fatHeader = MemoryMarshal.Read<FatHeader>(bytes);
-            var first = MemoryMarshal.Read<FatArchitecture>(bytes.AsSpan(8));
-            var second = MemoryMarshal.Read<FatArchitecture>(bytes.AsSpan(8 + Marshal.SizeOf<FatArchitecture>()));
+            var first = MemoryMarshal.Read<FatArchitecture>(bytes.AsSpan(Marshal.SizeOf<FatHeader>()));
+            var second = MemoryMarshal.Read<FatArchitecture>(bytes.AsSpan(Marshal.SizeOf<FatHeader>() + Marshal.SizeOf<FatArchitecture>()));
 
             Assert.Equal(MachOMagicNumbers.MachOFat, fatHeader.magic);
             Assert.Equal(2u, (uint)fatHeader.archCount);
